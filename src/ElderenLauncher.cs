@@ -25,7 +25,8 @@ namespace Elderen
         const string Version = "1.0.0";
         const string Game = "https://game.example/game.html";
         const string Feed = "https://game.example/download/windows/launcher.json";
-        const string PublicKey = "<fill with release-signing public key before release>";
+        // Public half of the stand-in release key (stubs/release-key.xml); the real release key's replaces it before release.
+        const string PublicKey = "PFJTQUtleVZhbHVlPjxNb2R1bHVzPnZNQll4cER5Y2tyY0owV3NiVW9lenlOKzhlbTNKVGNXaW9KQmR0R3VmcGJBbWVZQ29hRkFscUtUeHRTVDhaZlZGMjNnWUNPRHR2ME9NODY2OC81VDRscndlUjdIMDh0MkV0UFczSEtQM2lkWExqdUk0Y3YyRjFIZmJtd0lLRkN0NU4wcmdNT3NJWnh3U2RiNmxnTDNNOERHcEtGcnBqTm11a0dNM0kyUk9ZS2NBRHpOYkY4R1ZqY3NRZHg1Q0FiaWxNNjhXdWZmVTB4eWtWeTBSMC8rYXRPOU0rVldvM1A5ME5kdlB0UllOaWlXQ2NLWGp0K2tOTG9iUjRVb05xSmVMcjBuY2krNjVTL0hCSU1LOVdOVm1zLzZpWit1VDV6RzJJNlgrNmlvUUVBM2xKdzdLWWxTcEdkOTNIUS9SVnpYSDl3QytUNkxjWTZ0QTBDZ25jQkxPdz09PC9Nb2R1bHVzPjxFeHBvbmVudD5BUUFCPC9FeHBvbmVudD48L1JTQUtleVZhbHVlPg==";
 
         public static string Canonical(Release r)
         {
